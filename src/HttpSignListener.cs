@@ -25,14 +25,14 @@ namespace SignerPlugin
         #region Field
         private const int ERROR_CANCELLED = 1223; //Error Code for Operation was canceled by the user.
         private bool isRuning;
-        private readonly static string ALLOW_ORIGIN_URL = "https://allowlist.example/u/d/allowed_origin";
+        private readonly static string ALLOW_ORIGIN_URL = Environment.GetEnvironmentVariable("ALLOW_ORIGIN_URL") ?? "https://allowlist.example/u/d/allowed_origin";
         private static readonly string[] ALLOW_ORIGINS = new string[] { "https://web.broker.example", "https://uatweb.broker.example" };
         public const string SERVICE_LISTEN_URI_HTTPS = "https://127.0.0.1:11369/api/";
         public const string SERVICE_LISTEN_URI = "http://127.0.0.1:11368/api/";
         private const string ALLOW_HEADERS = "Origin, X-Requested-With, Content-Type, DXScript, ";
         private static string CACHED_ALLOW_ORIGINS = string.Empty;
         private static readonly HttpClient client = new HttpClient();
-        private const string THUMP_PFX = "2C811985DF348569273793B1C810B8FEE20E0578";
+        private const string THUMP_PFX = "9376AF7020C762C1964E6B3038487FB5A59F2D31";
         private static string PUBLIC_IP = string.Empty;
         private static string CACHED_MAC = string.Empty;
         #endregion
@@ -43,6 +43,7 @@ namespace SignerPlugin
             LogUtils.WriteLine("StartAsync..................................");
             ThreadPool.QueueUserWorkItem(BackgroundTaskListen, this);
             LogUtils.WriteLine("StartAsync.................setVisibile.................");
+            ConsoleUtils.setVisibile(false);
             LogUtils.WriteLine("StartAsync.................CompletedTask.................");
             return Task.CompletedTask;
         }
@@ -341,6 +342,7 @@ namespace SignerPlugin
                     {
                         CACHED_ALLOW_ORIGINS = string.Empty;
                     }
+                    CACHED_MAC = responseString;
 
                 }
                 else

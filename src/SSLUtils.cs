@@ -9,7 +9,7 @@ namespace SignerPlugin
 
         private const string SERIAL_PFX = "14F4620F8DDBA6864AC072B708CCEA41";
         //Mozilla/Firefox/Profiles/XXXX.default/cert_override.txt
-        private const string FIREFOX_CERT_OVERWRITE = "localhost:11369\tOID.2.16.840.1.101.3.4.2.1\t43:01:CC:4D:AB:8C:87:63:9C:80:0A:6C:3A:58:5E:10:86:24:DF:F9:C0:A3:4B:0C:CD:11:0D:60:9A:8F:8B:D4\tU\tAAAAAAAAAAAAAAAQAAAAERT0Yg+N26aGSsBytwjM6kEwDzENMAsGA1UEAwwERlNTQw==";
+        private const string FIREFOX_CERT_OVERWRITE = "localhost:11369\tOID.2.16.840.1.101.3.4.2.1\t2E:3D:6E:AC:F2:7E:6A:1C:94:20:12:43:1C:29:2F:FE:AB:09:51:DF:F4:C0:8C:EE:6B:D2:56:EA:7E:EC:78:1C\tU\tAAAAAAAAAAAAAAAQAAAAERT0Yg+N26aGSsBytwjM6kEwDzENMAsGA1UEAwwERlNTQw==";
         private const string FIREFOX_CERT_OVERWRITE_FILE = "cert_override.txt";
         #endregion
 
