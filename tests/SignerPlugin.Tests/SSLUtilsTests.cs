@@ -12,6 +12,8 @@ namespace SignerPlugin.Tests
         [Fact]
         public void CheckForSSLSetups_AddsTheCertificateToRoot()
         {
+            // .NET on Linux keeps the store here; the program opens it only when it exists
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet/corefx/cryptography/x509stores/root"));
             using X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
