@@ -158,7 +158,7 @@ namespace SignerPlugin.Tests
         public async Task Cors_AllowsListedAndFetchedOrigins()
         {
             using HttpListener allowlist = new HttpListener();
-            allowlist.Prefixes.Add("http://127.0.0.1:11370/u/d/");
+            allowlist.Prefixes.Add(ListenerFixture.ALLOW_ORIGIN_URL.Substring(0, ListenerFixture.ALLOW_ORIGIN_URL.LastIndexOf('/') + 1));
             allowlist.Start();
             Task serve = Task.Run(async () =>
             {
