@@ -66,7 +66,7 @@ namespace SignerPlugin
             return list;
         }
 
-        private static (RSACryptoServiceProvider? rsa, X509Certificate2? certificate) selectCert(string serial, string pin, out string certError)
+        private static (RSA? rsa, X509Certificate2? certificate) selectCert(string serial, string pin, out string certError)
         {
             certError = string.Empty;
             // Create the store.
@@ -76,6 +76,7 @@ namespace SignerPlugin
             store.Open(OpenFlags.OpenExistingOnly);
             X509Certificate2Collection x509Certificate2Collection = store.Certificates;
             X509Certificate2Collection x509Certificate2CollectionFinds = x509Certificate2Collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            store.Close();
             foreach (X509Certificate2 x509Certificate2Item in x509Certificate2Collection.Find(X509FindType.FindBySerialNumber, serial, false))
             {
                 try
@@ -85,7 +86,7 @@ namespace SignerPlugin
                         if ("*" == pin)
                         {
                             //完整版
-                            return ((RSACryptoServiceProvider)(object)x509Certificate2Item.GetRSAPrivateKey()!, x509Certificate2Item);
+                            return (x509Certificate2Item.GetRSAPrivateKey()!, x509Certificate2Item);
                         }
                         RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024);
                         CspParameters cspParams = new CspParameters();
@@ -104,6 +105,7 @@ namespace SignerPlugin
                         catch (Exception targetE)
                         {
                             LogUtils.WriteLine("selectCert.:(RSACryptoServiceProvider)x509.PrivateKey====>{0}==>{1}", serial, targetE);
+                            throw;
                         }
                         //设置私钥密码
                         SecureString ss = new SecureString();
@@ -169,7 +171,7 @@ namespace SignerPlugin
                     }
                 }
                 string selectCertError = string.Empty;
-                (RSACryptoServiceProvider? rsa, X509Certificate2? certificate) = selectCert(serial, loopPin, out selectCertError);
+                (RSA? rsa, X509Certificate2? certificate) = selectCert(serial, loopPin, out selectCertError);
                 if (certificate == null || rsa == null)
                 {
                     return GenXmlError(xmlDoc, string.IsNullOrEmpty(selectCertError) ? (rsa == null ? "SIGNABLE_CERT_NOT_FOUND_OR_PIN_ERROR" : "CERT_SERIAL_NOT_FOUND") : selectCertError);

@@ -247,6 +247,8 @@ namespace SignerPlugin
                 int ErrNo = -1;
                 HttpListenerContext context = (HttpListenerContext)stateInfo;
                 HttpListenerRequest request = context.Request;
+                HttpListenerResponse response = context.Response;
+                bool isAllowedOrigin = CustomeHttpResponse(response, request.Headers["Origin"]).Result;
 
                 // Construct a response. 
                 string responseString = "404";
@@ -260,7 +262,11 @@ namespace SignerPlugin
                 else if (absoluteUri.IndexOf("/api/sign") == 0 && request.HttpMethod == "POST")
                 {
                     JObject json = readJSONBody(request);
-                    if (string.IsNullOrEmpty((string)json["x"])
+                    if (!isAllowedOrigin)
+                    {
+                        responseString = $"Unallowed Origin: {request.Headers["Origin"]}";
+                    }
+                    else if (string.IsNullOrEmpty((string)json["x"])
                         || string.IsNullOrEmpty((string)json["s"]))
                     {
                         responseString = "Not enough input x s";
@@ -269,7 +275,7 @@ namespace SignerPlugin
                     else
                     {
                         bool isFullPath = false;
-                        if (Convert.ToBoolean((string)json["r"]))
+                        if (bool.TryParse((string)json["r"], out bool isPinCache) && isPinCache)
                         {
                             isFullPath = true;
                         }
@@ -351,14 +357,12 @@ namespace SignerPlugin
                 }
 
                 Output output = new Output(ErrNo, responseString);
-                HttpListenerResponse response = context.Response;
                 // Construct a response. 
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(output));
                 // Get a response stream and write the response to it.
                 // You must close the output stream.
                 response.ContentLength64 = buffer.Length;
                 response.ContentEncoding = System.Text.Encoding.UTF8;
-                CustomeHttpResponse(response, request.Headers["Origin"]);
                 Stream output_Stream = response.OutputStream;
                 output_Stream.Write(buffer, 0, buffer.Length);
                 output_Stream.Close();
@@ -367,6 +371,7 @@ namespace SignerPlugin
             catch (Exception e)
             {
                 LogUtils.WriteLine("BackgroundTask===> {0} {1}", stateInfo, e);
+                ((HttpListenerContext)stateInfo).Response.Abort();
             }
 
         }
@@ -390,11 +395,12 @@ namespace SignerPlugin
             reader.Close();
             return json;
         }
-        private static async void CustomeHttpResponse(HttpListenerResponse response, string origin)
+        private static async Task<bool> CustomeHttpResponse(HttpListenerResponse response, string origin)
         {
             LogUtils.WriteLine($"======= Origin {origin}");
             response.ContentType = "text/plain; charset=utf-8";
-            if (!string.IsNullOrEmpty(origin) && !CheckOriginForOrigin(response, origin, ALLOW_ORIGINS))
+            bool isAllowed = string.IsNullOrEmpty(origin) || CheckOriginForOrigin(response, origin, ALLOW_ORIGINS);
+            if (!isAllowed)
             {
                 if (string.IsNullOrEmpty(CACHED_ALLOW_ORIGINS))
                 {
@@ -416,12 +422,13 @@ namespace SignerPlugin
                 }
                 if (!string.IsNullOrEmpty(CACHED_ALLOW_ORIGINS))
                 {
-                    CheckOriginForOrigin(response, origin, CACHED_ALLOW_ORIGINS.Split(','));
+                    isAllowed = CheckOriginForOrigin(response, origin, CACHED_ALLOW_ORIGINS.Split(','));
                 }
             }
 
             response.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
             response.Headers.Add("Access-Control-Allow-Headers", ALLOW_HEADERS);
+            return isAllowed;
         }
         private static bool CheckOriginForOrigin(HttpListenerResponse response, string origin, string[] allowed_origins)
         {

@@ -40,8 +40,8 @@ namespace SignerPlugin
         {
             // Ok, lets write to standard output stream again
             Console.SetOut(oldOut);
-            writer.Close();
-            ostrm.Close();
+            writer?.Close();
+            ostrm?.Close();
             WriteLine("Done");
         }
         private static string getDateLog()

@@ -27,8 +27,8 @@ namespace SignerPlugin
                 try
                 {
                     const string EXE_FILE_NAME = "cmd.exe";
-                    string cmd_query = $"taskkill /IM {Process.GetCurrentProcess().ProcessName}.exe /T";
-                    Process process = new Process()
+                    string cmd_query = $"taskkill /IM {Process.GetCurrentProcess().ProcessName}.exe /T /FI \"PID ne {Environment.ProcessId}\"";
+                    using Process process = new Process()
                     {
                         StartInfo = new ProcessStartInfo
                         {

@@ -67,9 +67,11 @@ namespace SignerPlugin.Tests
             certificate = fixture.Certificate;
         }
 
-        private static async Task<Output> Call(HttpMethod method, string path, object? body = null)
+        private static async Task<Output> Call(HttpMethod method, string path, object? body = null, string? origin = null)
         {
             HttpRequestMessage message = new HttpRequestMessage(method, path);
+            if (origin != null)
+                message.Headers.Add("Origin", origin);
             if (body != null)
                 message.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.SendAsync(message);
@@ -115,6 +117,15 @@ namespace SignerPlugin.Tests
             Assert.Equal(errNo, output.ErrNo);
             if (signError != null)
                 Assert.Contains($"<SignError>{signError}</SignError>", output.Data);
+        }
+
+        [Fact]
+        public async Task Sign_WithTheFullPinSignsWithTheCertificate()
+        {
+            Output output = await Call(HttpMethod.Post, "sign", new { x = "<doc><v>100</v></doc>", s = certificate.SerialNumber, p = "*", r = "false" });
+
+            Assert.Equal(0, output.ErrNo);
+            Assert.Equal(0, (await Call(HttpMethod.Post, "verify", new { x = output.Data, s = certificate.SerialNumber })).ErrNo);
         }
 
         [Fact]
@@ -171,16 +182,14 @@ namespace SignerPlugin.Tests
             HttpResponseMessage listed = await SendWithOrigin("https://web.broker.example");
             Assert.Equal("https://web.broker.example", AllowedOrigin(listed));
             Assert.Equal("POST, GET, OPTIONS", string.Join(",", listed.Headers.GetValues("Access-Control-Allow-Methods")));
-            await SendWithOrigin("https://a.example"); // only starts the fetch
+            HttpResponseMessage fetched = await SendWithOrigin("https://a.example");
+            Assert.Equal("https://a.example", AllowedOrigin(fetched));
+            Assert.True(fetched.Headers.Contains("Access-Control-Allow-Methods"));
             await serve.WaitAsync(TimeSpan.FromSeconds(10));
-            string? allowed = null;
-            for (int i = 0; i < 20 && allowed == null; i++)
-            {
-                await Task.Delay(100);
-                allowed = AllowedOrigin(await SendWithOrigin("https://a.example"));
-            }
-            Assert.Equal("https://a.example", allowed);
             Assert.Null(AllowedOrigin(await SendWithOrigin("https://b.example")));
+            Output refused = await Call(HttpMethod.Post, "sign", new { x = "<a>1</a>", s = certificate.SerialNumber, p = "*" }, "https://b.example");
+            Assert.Equal(-1, refused.ErrNo);
+            Assert.DoesNotContain("Signature", refused.Data);
         }
 
         private static Task<HttpResponseMessage> SendWithOrigin(string origin)
