@@ -76,7 +76,6 @@ namespace SignerPlugin
             store.Open(OpenFlags.OpenExistingOnly);
             X509Certificate2Collection x509Certificate2Collection = store.Certificates;
             X509Certificate2Collection x509Certificate2CollectionFinds = x509Certificate2Collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
-            store.Close();
             foreach (X509Certificate2 x509Certificate2Item in x509Certificate2Collection.Find(X509FindType.FindBySerialNumber, serial, false))
             {
                 try
