@@ -17,16 +17,16 @@ namespace SignerPlugin
         [DllImport("user32.dll", EntryPoint = "ShowWindow")]
         static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
-        public static bool setVisibile(bool showOrHide)
+        public static bool setVisible(bool showOrHide)
         {
             try
             {
-                var hanlde = GetConsoleWindow();
+                var handle = GetConsoleWindow();
                 if (!showOrHide)
                 {
-                    SaveHandleToFile(hanlde);
+                    SaveHandleToFile(handle);
                 }
-                return ShowWindow(hanlde, showOrHide ? 5 : 0);
+                return ShowWindow(handle, showOrHide ? SW_SHOW : SW_HIDE);
             }
             catch (Exception e)
             {
@@ -50,17 +50,17 @@ namespace SignerPlugin
 
         public static IntPtr GetHandleFromFile()
         {
-            IntPtr hanlde = IntPtr.Zero;
+            IntPtr handle = IntPtr.Zero;
             using (FileStream stream = new FileStream(HANDLE_FILENAME, FileMode.Open, FileAccess.Read))
             {
                 using (BinaryReader reader = new BinaryReader(stream))
                 {
-                    hanlde = (IntPtr)reader.ReadInt64();
+                    handle = (IntPtr)reader.ReadInt64();
                     reader.Close();
                 }
                 stream.Close();
             }
-            return hanlde;
+            return handle;
         }
     }
 }

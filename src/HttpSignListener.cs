@@ -42,8 +42,8 @@ namespace SignerPlugin
         {
             LogUtils.WriteLine("StartAsync..................................");
             ThreadPool.QueueUserWorkItem(BackgroundTaskListen, this);
-            LogUtils.WriteLine("StartAsync.................setVisibile.................");
-            ConsoleUtils.setVisibile(false);
+            LogUtils.WriteLine("StartAsync.................setVisible.................");
+            ConsoleUtils.setVisible(false);
             LogUtils.WriteLine("StartAsync.................CompletedTask.................");
             return Task.CompletedTask;
         }
