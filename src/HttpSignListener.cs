@@ -24,7 +24,7 @@ namespace SignerPlugin
 
         #region Field
         private const int ERROR_CANCELLED = 1223; //Error Code for Operation was canceled by the user.
-        private bool isRuning;
+        private bool isRunning;
         private readonly static string ALLOW_ORIGIN_URL = Environment.GetEnvironmentVariable("ALLOW_ORIGIN_URL") ?? "https://allowlist.example/u/d/allowed_origin";
         private static readonly string[] ALLOW_ORIGINS = new string[] { "https://web.broker.example", "https://uatweb.broker.example" };
         public const string SERVICE_LISTEN_URI_HTTPS = "https://127.0.0.1:11369/api/";
@@ -32,7 +32,7 @@ namespace SignerPlugin
         private const string ALLOW_HEADERS = "Origin, X-Requested-With, Content-Type, DXScript, ";
         private static string CACHED_ALLOW_ORIGINS = string.Empty;
         private static readonly HttpClient client = new HttpClient();
-        private const string THUMP_PFX = "9376AF7020C762C1964E6B3038487FB5A59F2D31";
+        private const string THUMBPRINT_PFX = "9376AF7020C762C1964E6B3038487FB5A59F2D31";
         private static string PUBLIC_IP = string.Empty;
         private static string CACHED_MAC = string.Empty;
         #endregion
@@ -83,7 +83,7 @@ namespace SignerPlugin
             try
             {
                 const string EXE_FILE_NAME = "cmd.exe";
-                string cmd_query = $"netsh http show sslcert 127.0.0.1:11369";
+                string cmd_query = "netsh http show sslcert 127.0.0.1:11369";
 
                 Process process = new Process()
                 {
@@ -101,7 +101,7 @@ namespace SignerPlugin
                 string output = process.StandardOutput.ReadToEnd().Trim();
                 LogUtils.WriteLine("RunCmdRegisterSSL.:Run command [{0}] ==> {1}", cmd_query, output);
 
-                if (string.IsNullOrEmpty(output) || (output.IndexOf(THUMP_PFX) < 0 && output.IndexOf(THUMP_PFX.ToLower()) < 0))
+                if (string.IsNullOrEmpty(output) || (output.IndexOf(THUMBPRINT_PFX) < 0 && output.IndexOf(THUMBPRINT_PFX.ToLower()) < 0))
                 {
                     if (!isAdmin)
                     {
@@ -109,7 +109,7 @@ namespace SignerPlugin
                         RestartAsAdmin();
                     }
 
-                    cmd_query = $"netsh http delete sslcert ipport=127.0.0.1:11369";
+                    cmd_query = "netsh http delete sslcert ipport=127.0.0.1:11369";
                     process = new Process()
                     {
                         StartInfo = new ProcessStartInfo
@@ -127,7 +127,7 @@ namespace SignerPlugin
                     LogUtils.WriteLine("RunCmdRegisterSSL.:Run command [{0}] ==> {1}", cmd_query, output);
                     {
                         const string appId = "{df8c8073-5a4b-4810-b469-5975a9c95f55}";
-                        cmd_query = $"netsh http add sslcert ipport=127.0.0.1:11369 certhash={THUMP_PFX} appid={appId}";
+                        cmd_query = $"netsh http add sslcert ipport=127.0.0.1:11369 certhash={THUMBPRINT_PFX} appid={appId}";
                         process = new Process()
                         {
                             StartInfo = new ProcessStartInfo
@@ -197,13 +197,13 @@ namespace SignerPlugin
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            isRuning = false;
+            isRunning = false;
             LogUtils.WriteLine("StopAsync..................................");
             return Task.CompletedTask;
         }
         public void Dispose()
         {
-            isRuning = false;
+            isRunning = false;
             LogUtils.WriteLine("Dispose..................................");
         }
         #endregion
@@ -229,10 +229,10 @@ namespace SignerPlugin
                 listener.Prefixes.Add(s);
             }
             listener.Start();
-            isRuning = true;
+            isRunning = true;
             LogUtils.WriteLine("Listening...");
             // Note: The GetContext method blocks while waiting for a request. 
-            while (isRuning)
+            while (isRunning)
             {
                 HttpListenerContext context = listener.GetContext();
                 ThreadPool.QueueUserWorkItem(BackgroundTask, context);
@@ -248,18 +248,18 @@ namespace SignerPlugin
                 HttpListenerContext context = (HttpListenerContext)stateInfo;
                 HttpListenerRequest request = context.Request;
                 HttpListenerResponse response = context.Response;
-                bool isAllowedOrigin = CustomeHttpResponse(response, request.Headers["Origin"]).Result;
+                bool isAllowedOrigin = CustomHttpResponse(response, request.Headers["Origin"]).Result;
 
                 // Construct a response. 
                 string responseString = "404";
-                string absoluteUri = request.Url.PathAndQuery; // contains the query string.
-                if (absoluteUri.IndexOf("/api/list") == 0)
+                string pathAndQuery = request.Url.PathAndQuery; // contains the query string.
+                if (pathAndQuery.IndexOf("/api/list") == 0)
                 {
                     List<CertInfo> certificates = CertUtils.GetList();
                     ErrNo = 0;
                     responseString = JsonConvert.SerializeObject(certificates);
                 }
-                else if (absoluteUri.IndexOf("/api/sign") == 0 && request.HttpMethod == "POST")
+                else if (pathAndQuery.IndexOf("/api/sign") == 0 && request.HttpMethod == "POST")
                 {
                     JObject json = readJSONBody(request);
                     if (!isAllowedOrigin)
@@ -274,13 +274,9 @@ namespace SignerPlugin
                     }
                     else
                     {
-                        bool isFullPath = false;
-                        if (bool.TryParse((string)json["r"], out bool isPinCache) && isPinCache)
-                        {
-                            isFullPath = true;
-                        }
+                        bool.TryParse((string)json["r"], out bool isPinCache);
                         responseString = CertUtils.SignXML((string)json["x"], (string)json["s"],
-                            (string)json["p"], isFullPath);
+                            (string)json["p"], isPinCache);
                         if (responseString.IndexOf("SignError") > 0)
                         {
                             ErrNo = 2;
@@ -291,7 +287,7 @@ namespace SignerPlugin
                         }
                     }
                 }
-                else if (absoluteUri.IndexOf("/api/verify") == 0 && request.HttpMethod == "POST")
+                else if (pathAndQuery.IndexOf("/api/verify") == 0 && request.HttpMethod == "POST")
                 {
                     JObject json = readJSONBody(request);
                     if (string.IsNullOrEmpty((string)json["x"]))
@@ -307,7 +303,7 @@ namespace SignerPlugin
 
                     }
                 }
-                else if (absoluteUri.IndexOf("/api/mac") == 0)
+                else if (pathAndQuery.IndexOf("/api/mac") == 0)
                 {
                     var macAddresses = NetworkInterface.GetAllNetworkInterfaces()
                     .Where(
@@ -343,7 +339,7 @@ namespace SignerPlugin
                     {
                         responseString = responseString.Remove(responseString.Length - 1);
                     }
-                    LogUtils.WriteLine("BackgroundTask===> MAC ====>method={1} query={2} {0} ", responseString, request.HttpMethod, absoluteUri);
+                    LogUtils.WriteLine("BackgroundTask===> MAC ====>method={1} query={2} {0} ", responseString, request.HttpMethod, pathAndQuery);
                     if (!string.IsNullOrEmpty(CACHED_MAC) && CACHED_MAC != responseString)
                     {
                         CACHED_ALLOW_ORIGINS = string.Empty;
@@ -358,14 +354,14 @@ namespace SignerPlugin
 
                 Output output = new Output(ErrNo, responseString);
                 // Construct a response. 
-                byte[] buffer = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(output));
+                byte[] buffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(output));
                 // Get a response stream and write the response to it.
                 // You must close the output stream.
                 response.ContentLength64 = buffer.Length;
-                response.ContentEncoding = System.Text.Encoding.UTF8;
-                Stream output_Stream = response.OutputStream;
-                output_Stream.Write(buffer, 0, buffer.Length);
-                output_Stream.Close();
+                response.ContentEncoding = Encoding.UTF8;
+                Stream outputStream = response.OutputStream;
+                outputStream.Write(buffer, 0, buffer.Length);
+                outputStream.Close();
 
             }
             catch (Exception e)
@@ -395,7 +391,7 @@ namespace SignerPlugin
             reader.Close();
             return json;
         }
-        private static async Task<bool> CustomeHttpResponse(HttpListenerResponse response, string origin)
+        private static async Task<bool> CustomHttpResponse(HttpListenerResponse response, string origin)
         {
             LogUtils.WriteLine($"======= Origin {origin}");
             response.ContentType = "text/plain; charset=utf-8";
@@ -430,23 +426,23 @@ namespace SignerPlugin
             response.Headers.Add("Access-Control-Allow-Headers", ALLOW_HEADERS);
             return isAllowed;
         }
-        private static bool CheckOriginForOrigin(HttpListenerResponse response, string origin, string[] allowed_origins)
+        private static bool CheckOriginForOrigin(HttpListenerResponse response, string origin, string[] allowedOrigins)
         {
             LogUtils.WriteLine($"======= Origin {origin}");
             bool isFound = false;
-            foreach (string allowOrigin in allowed_origins)
+            foreach (string allowOrigin in allowedOrigins)
             {
                 LogUtils.WriteLine($"======= Origin {origin} ===== list element {allowOrigin}");
                 if (origin.Equals(allowOrigin))
                 {
                     response.Headers.Add("Access-Control-Allow-Origin", origin);
                     isFound = true;
-                    LogUtils.WriteLine(string.Format("CustomeHttpResponse.:Found [{0}] in [{1}]", allowOrigin, origin));
+                    LogUtils.WriteLine(string.Format("CustomHttpResponse.:Found [{0}] in [{1}]", allowOrigin, origin));
                     break;
                 }
                 else
                 {
-                    LogUtils.WriteLine(string.Format("CustomeHttpResponse.:Cannot find [{0}] in [{1}]", allowOrigin, origin));
+                    LogUtils.WriteLine(string.Format("CustomHttpResponse.:Cannot find [{0}] in [{1}]", allowOrigin, origin));
                 }
             }
 
