@@ -1,8 +1,6 @@
-#nullable enable
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
@@ -85,7 +83,7 @@ namespace SignerPlugin
                         if ("*" == pin)
                         {
                             //完整版
-                            return (x509Certificate2Item.GetRSAPrivateKey()!, x509Certificate2Item);
+                            return (x509Certificate2Item.GetRSAPrivateKey(), x509Certificate2Item);
                         }
                         RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024);
                         CspParameters cspParams = new CspParameters();
@@ -93,7 +91,7 @@ namespace SignerPlugin
                         try
                         {
                             //使用csp服务的密钥组的信息获取参数组
-                            rsa = (RSACryptoServiceProvider)(object)x509Certificate2Item.GetRSAPrivateKey()!;
+                            rsa = (RSACryptoServiceProvider)x509Certificate2Item.GetRSAPrivateKey()!;
                             //标识密钥容器(Csp的私钥组容器名)
                             cspParams.KeyContainerName = rsa.CspKeyContainerInfo.KeyContainerName;
                             //标识密钥的加密Csp
@@ -133,7 +131,7 @@ namespace SignerPlugin
             }
             if (string.IsNullOrEmpty(certError))
             {
-                certError = string.Format("SERIAL_NOT_FOUND");
+                certError = "SERIAL_NOT_FOUND";
                 LogUtils.WriteLine("selectCert.:SERIAL_NOT_FOUND:{0}", serial);
 
             }
@@ -169,8 +167,7 @@ namespace SignerPlugin
                         return GenXmlError(xmlDoc, "PIN_NOT_FOUND");
                     }
                 }
-                string selectCertError = string.Empty;
-                (RSA? rsa, X509Certificate2? certificate) = selectCert(serial, loopPin, out selectCertError);
+                (RSA? rsa, X509Certificate2? certificate) = selectCert(serial, loopPin, out string selectCertError);
                 if (certificate == null || rsa == null)
                 {
                     return GenXmlError(xmlDoc, string.IsNullOrEmpty(selectCertError) ? (rsa == null ? "SIGNABLE_CERT_NOT_FOUND_OR_PIN_ERROR" : "CERT_SERIAL_NOT_FOUND") : selectCertError);
@@ -237,14 +234,14 @@ namespace SignerPlugin
             }
         }
 
-        private static string GenXmlError(XmlDocument xmlDoc, string selectCertError)
+        private static string GenXmlError(XmlDocument xmlDoc, string errorCode)
         {
             if (xmlDoc.DocumentElement == null)
             {
                 xmlDoc.LoadXml("<fss></fss>");
             }
             XmlElement xmlElement = xmlDoc.CreateElement("SignError");
-            xmlElement.InnerText = selectCertError;
+            xmlElement.InnerText = errorCode;
             xmlDoc.DocumentElement.AppendChild(xmlElement);
             return xmlDoc.OuterXml;
         }
@@ -279,8 +276,7 @@ namespace SignerPlugin
                 result = signedXml.CheckSignature() ? 0 : 2;
                 if (result == 0 && !string.IsNullOrEmpty(serial))
                 {
-                    string selectCertError = string.Empty;
-                    (_, X509Certificate2? certificate) = selectCert(serial, string.Empty, out selectCertError);
+                    (_, X509Certificate2? certificate) = selectCert(serial, string.Empty, out string selectCertError);
                     if (certificate == null)
                     {
                         LogUtils.WriteLine("VerifyXML==>selectCert Error.:{0}==>{1}", serial, "SERIAL_NOT_FOUND");
