@@ -23,7 +23,7 @@ namespace SignerPlugin
             try
             {
                 oldOut = Console.Out;
-                ostrm = new System.IO.FileStream($"{ENV_APPDATA}/{DateTime.Now.ToString("yyyyMMdd")}.{"SignerPlugin.log"}", System.IO.FileMode.Append,
+                ostrm = new System.IO.FileStream($"{ENV_APPDATA}/{DateTime.Now.ToString("yyyyMMdd")}.SignerPlugin.log", System.IO.FileMode.Append,
                 System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
                 writer = new System.IO.StreamWriter(ostrm);
                 writer.AutoFlush = true;

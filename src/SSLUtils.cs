@@ -9,8 +9,8 @@ namespace SignerPlugin
 
         private const string SERIAL_PFX = "14F4620F8DDBA6864AC072B708CCEA41";
         //Mozilla/Firefox/Profiles/XXXX.default/cert_override.txt
-        private const string FIREFOX_CERT_OVERWRITE = "localhost:11369\tOID.2.16.840.1.101.3.4.2.1\t2E:3D:6E:AC:F2:7E:6A:1C:94:20:12:43:1C:29:2F:FE:AB:09:51:DF:F4:C0:8C:EE:6B:D2:56:EA:7E:EC:78:1C\tU\tAAAAAAAAAAAAAAAQAAAAERT0Yg+N26aGSsBytwjM6kEwDzENMAsGA1UEAwwERlNTQw==";
-        private const string FIREFOX_CERT_OVERWRITE_FILE = "cert_override.txt";
+        private const string FIREFOX_CERT_OVERRIDE = "localhost:11369\tOID.2.16.840.1.101.3.4.2.1\t2E:3D:6E:AC:F2:7E:6A:1C:94:20:12:43:1C:29:2F:FE:AB:09:51:DF:F4:C0:8C:EE:6B:D2:56:EA:7E:EC:78:1C\tU\tAAAAAAAAAAAAAAAQAAAAERT0Yg+N26aGSsBytwjM6kEwDzENMAsGA1UEAwwERlNTQw==";
+        private const string FIREFOX_CERT_OVERRIDE_FILE = "cert_override.txt";
         #endregion
 
         #region Private methods
@@ -21,8 +21,8 @@ namespace SignerPlugin
 
             X509Certificate2Collection certificates = rootStore.Certificates;
 
-            X509Certificate2Collection certsIntermediate = certificates.Find(X509FindType.FindBySerialNumber, SERIAL_PFX, false);
-            if (certsIntermediate.Count < 1)
+            X509Certificate2Collection foundCerts = certificates.Find(X509FindType.FindBySerialNumber, SERIAL_PFX, false);
+            if (foundCerts.Count < 1)
             {
                 //ADD MORE ROOT CERT DIRECTLY TO CURRENT USER: 
                 if (HttpSignListener.isAdmin)
@@ -56,8 +56,8 @@ namespace SignerPlugin
             store.Open(OpenFlags.OpenExistingOnly);
             X509Certificate2Collection certificates = store.Certificates;
 
-            X509Certificate2Collection certsIntermediate = certificates.Find(X509FindType.FindBySerialNumber, SERIAL_PFX, false);
-            if (certsIntermediate.Count < 1)
+            X509Certificate2Collection foundCerts = certificates.Find(X509FindType.FindBySerialNumber, SERIAL_PFX, false);
+            if (foundCerts.Count < 1)
             {
                 if (HttpSignListener.isAdmin)
                 {
@@ -96,9 +96,9 @@ namespace SignerPlugin
             store.Open(OpenFlags.OpenExistingOnly);
             X509Certificate2Collection certificates = store.Certificates;
 
-            X509Certificate2Collection certsint = certificates.Find(X509FindType.FindBySerialNumber, SERIAL_PFX, false);
+            X509Certificate2Collection foundCerts = certificates.Find(X509FindType.FindBySerialNumber, SERIAL_PFX, false);
 
-            if (certsint.Count < 1)
+            if (foundCerts.Count < 1)
             {
                 LogUtils.WriteLine("checkForSSLLocalMachine.:Need to setup SSL Cert here====>");
                 try
@@ -129,12 +129,12 @@ namespace SignerPlugin
                 bool isAddedOut = false;
                 if (System.IO.Directory.Exists(profileDir))
                 {
-                    foreach (string f in System.IO.Directory.EnumerateFiles(profileDir, FIREFOX_CERT_OVERWRITE_FILE, System.IO.SearchOption.AllDirectories))
+                    foreach (string f in System.IO.Directory.EnumerateFiles(profileDir, FIREFOX_CERT_OVERRIDE_FILE, System.IO.SearchOption.AllDirectories))
                     {
-                        if (!System.IO.File.ReadAllText(f).Contains(FIREFOX_CERT_OVERWRITE))
+                        if (!System.IO.File.ReadAllText(f).Contains(FIREFOX_CERT_OVERRIDE))
                         {
                             LogUtils.WriteLine("checkForFirefoxSSL===================>append======>" + f);
-                            System.IO.File.AppendAllLines(f, new string[] { FIREFOX_CERT_OVERWRITE });
+                            System.IO.File.AppendAllLines(f, new string[] { FIREFOX_CERT_OVERRIDE });
                         }
                         else
                         {
@@ -147,7 +147,7 @@ namespace SignerPlugin
                         foreach (string dir in System.IO.Directory.EnumerateDirectories(profileDir, "*.*", System.IO.SearchOption.TopDirectoryOnly))
                         {
                             LogUtils.WriteLine("checkForFirefoxSSL===================>CreateNew: file=" + dir);
-                            System.IO.File.AppendAllLines(@dir + "\\cert_override.txt", new string[] { FIREFOX_CERT_OVERWRITE });
+                            System.IO.File.AppendAllLines(dir + "\\" + FIREFOX_CERT_OVERRIDE_FILE, new string[] { FIREFOX_CERT_OVERRIDE });
                         }
                     }
                 }
